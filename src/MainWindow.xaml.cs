@@ -95,6 +95,7 @@ namespace UVIRSLIDER_Demo
             // Both demos are stopped because either one may be running when the window closes.
             cntrl_UVIndexDemo.StopDemo();
             cntrl_IRSliderDemo.StopDemo();
+            KillWaveformAnalyzer();
         }
 
 
