@@ -265,8 +265,9 @@ namespace UVIRSLIDER_Demo
         for (;;)
         {
           // Cancellation is only checked between datagrams, because Receive blocks with no
-          // timeout.
-          if (udpClient_worker.CancellationPending == true)
+          // timeout. The flag is read from this loop's own worker, since StartDemo may already
+          // have replaced udpClient_worker with a new one.
+          if (((BackgroundWorker)sender).CancellationPending == true)
           {
             e.Cancel = true;
             break;
@@ -299,7 +300,7 @@ namespace UVIRSLIDER_Demo
     // UDP Client Listener Worker Thread - Runworker Completed - Call Back
     private void udpClient_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
-      udpClient_worker.Dispose();
+      ((BackgroundWorker)sender).Dispose();
     }
 
     // Launch the uv_demo.exe
