@@ -436,6 +436,8 @@ namespace UVIRSLIDER_Demo
                 IrSliderDemoProcess = new Process();
                 // reassign to found exe
                 IrSliderDemoProcess = result;
+                // name it for the exit prompt, as a launched helper is named
+                IrSliderDemoProcess.StartInfo.FileName = executable_to_start;
                 // Exited fires only when EnableRaisingEvents is set, so an adopted process needs
                 // it set here too.
                 IrSliderDemoProcess.EnableRaisingEvents = true; // enable sender of events to send events when quits
@@ -453,10 +455,11 @@ namespace UVIRSLIDER_Demo
         private void DemoExe_Exited(object sender, EventArgs e)
         {
             // Hold the name of the proecess that has exited
-            string exited_processname = IrSliderDemoProcess.StartInfo.FileName;
+            string exited_processname = ((Process)sender).StartInfo.FileName;
 
-            // Dispose of the old exe handle
-            IrSliderDemoProcess.Dispose();
+            // Dispose of the old exe handle, not the field, which the UI thread may already
+            // have pointed at a new helper
+            ((Process)sender).Dispose();
 
             // Ask the user whether to restart the process
             if (System.Windows.MessageBox.Show("The Background process "+ exited_processname + " has exited prematurely.  The process is required to read the UV Index from the device.\n\nWould you like to restart this process?",
