@@ -300,6 +300,9 @@ namespace UVIRSLIDER_Demo
     // UDP Client Listener Worker Thread - Runworker Completed - Call Back
     private void udpClient_worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
+      // Bind or Receive threw, so no reading will arrive: say why
+      if (e.Error != null)
+        MessageBox.Show(e.Error.Message, @"UVIRSLIDER Demo Software", MessageBoxButton.OK, MessageBoxImage.Warning);
       ((BackgroundWorker)sender).Dispose();
     }
 
@@ -379,8 +382,9 @@ namespace UVIRSLIDER_Demo
     private void UvDemoExe_Exited(object sender, EventArgs e)
     {
       // Exited is raised on a thread-pool thread, since no SynchronizingObject is set, so GUI
-      // changes go through ConfigureGui_ThreadSafe.
-      UvDemoProcess.Dispose();
+      // changes go through ConfigureGui_ThreadSafe. The exited handle is disposed, not the
+      // field, which the UI thread may already have pointed at a new uv_demo.
+      ((Process)sender).Dispose();
       if (MessageBox.Show("The Background process uv_demo.exe has exited prematurely.  The process is required to read the UV Index from the device.\n\nWould you like to restart this process?", @"uv_demo.exe has exited prematurely", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
         ConfigureGui_ThreadSafe(LaunchUvDemoExe());
       else
