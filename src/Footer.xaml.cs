@@ -16,7 +16,7 @@ namespace UVIRSLIDER_Demo
         {
             InitializeComponent();
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            txt_SoftwarTitle.Text = "Si1146 UVIRSLIDER Demo Software v." + version.ToString();
+            txt_SoftwareTitle.Text = "Si1146 UVIRSLIDER Demo Software v." + version.ToString();
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)

@@ -216,7 +216,7 @@ namespace UVIRSLIDER_Demo
         var bc = new BrushConverter();
         // BrushConverter parses the #AARRGGBB strings into brushes.
         brdr_Current5ScaleIndex.Background = (Brush)bc.ConvertFrom(UV_5Scale_Colors[uv_5_scale_index - 1]);
-        txt_Current5SclaeIndex.Text = UV_5Scale_Text[uv_5_scale_index - 1];
+        txt_Current5ScaleIndex.Text = UV_5Scale_Text[uv_5_scale_index - 1];
       }
       else
       {
