@@ -48,7 +48,7 @@ public class EvbChangeNotifier
     }
 
     [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", SetLastError = true)]
-    public static extern IntPtr RegisterDeviceNotification(IntPtr IntPtr, IntPtr NotificationFilter, Int32 Flags);
+    public static extern IntPtr RegisterDeviceNotification(IntPtr hRecipient, IntPtr NotificationFilter, Int32 Flags);
     [DllImport("user32.dll", EntryPoint = "UnregisterDeviceNotification", CharSet = CharSet.Auto)]
     public static extern uint UnregisterDeviceNotification(IntPtr hHandle);
 
@@ -59,9 +59,9 @@ public class EvbChangeNotifier
     /// Matches the HwndSource hook signature. It always leaves handled false and returns zero, so
     /// the window and other hooks still see every message.
     /// </summary>
-    public IntPtr HwndHandler(IntPtr hwnd, int msg, IntPtr wParam, IntPtr IParam, ref bool handled)
+    public IntPtr HwndHandler(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-      ProcessWinMessage(msg, wParam, IParam);
+      ProcessWinMessage(msg, wParam, lParam);
       handled = false;
       return IntPtr.Zero;
     }
@@ -69,7 +69,7 @@ public class EvbChangeNotifier
     /*********************************************************
     * Called to process Windows messages.
     * ******************************************************/
-    public void ProcessWinMessage(int msg, IntPtr wParam, IntPtr IParam)
+    public void ProcessWinMessage(int msg, IntPtr wParam, IntPtr lParam)
     {
       if (msg == WM_DEVICECHANGE)
       {
@@ -78,7 +78,7 @@ public class EvbChangeNotifier
           case (int)WM_DEVICECHANGE_WPPARAMS.DBT_DEVICEARRIVAL:
           {
             var dbiv = new DEV_BROADCAST_DEVICEINTERFACE();
-            Marshal.PtrToStructure(IParam, dbiv);
+            Marshal.PtrToStructure(lParam, dbiv);
             // Only the device type in the broadcast header is checked. Arrivals of other broadcast
             // types raise no event.
             if (dbiv.dbcc_devicetype == DBT_DEVTYP_DEVICEINTERFACE)
@@ -93,7 +93,7 @@ public class EvbChangeNotifier
           case (int)WM_DEVICECHANGE_WPPARAMS.DBT_DEVICEREMOVECOMPLETE:
           {
             var dbiv = new DEV_BROADCAST_DEVICEINTERFACE();
-            Marshal.PtrToStructure(IParam, dbiv);
+            Marshal.PtrToStructure(lParam, dbiv);
             if (dbiv.dbcc_devicetype == DBT_DEVTYP_DEVICEINTERFACE)
             {
               _AfterUSBRemoved(this, new EventArgs());

@@ -174,10 +174,10 @@ namespace UVIRSLIDER_Demo
             Process result = null;
 
             // Retrieves all instances of the named process (multiple versions could be running)
-            Process[] pname = Process.GetProcessesByName(process_name);
+            Process[] processes = Process.GetProcessesByName(process_name);
             
             // Take the first running instance, if any
-            foreach(Process p in pname){
+            foreach(Process p in processes){
                  // Which instance comes first is not defined when several are running. Null is
                  // returned when none is.
                  result = p;
@@ -385,11 +385,11 @@ namespace UVIRSLIDER_Demo
 
                 IrSliderDemoProcess.EnableRaisingEvents = true; // enable sender of events to send events when quits
 
-                // Get the local user directory and attempt to start the corresponding Executable there.
-                string local_user_directory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                // Get the assembly directory and attempt to start the corresponding Executable there.
+                string assembly_directory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 // The helper is looked for in the pgm_toolkit folder next to this assembly, not in
                 // the working directory.
-                IrSliderDemoProcess.StartInfo.FileName = System.IO.Path.Combine(local_user_directory, IRSLIDER_DEMO_SUBDIRECTORY, executable_to_start);
+                IrSliderDemoProcess.StartInfo.FileName = System.IO.Path.Combine(assembly_directory, IRSLIDER_DEMO_SUBDIRECTORY, executable_to_start);
 
                 try 
                 { 

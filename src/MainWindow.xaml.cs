@@ -49,7 +49,7 @@ namespace UVIRSLIDER_Demo
         /// One Process object is reused for every launch. Exited is subscribed at each launch and
         /// removed when the viewer exits, so subscriptions do not pile up.
         /// </summary>
-        Process WaveformViewerProcessID = new Process();
+        Process WaveformViewerProcess = new Process();
         EvbChangeNotifier usb_notifier = new EvbChangeNotifier();
        
 
@@ -281,10 +281,10 @@ namespace UVIRSLIDER_Demo
                 //       OPEN APP
                 //--------------------------------
                 // we must monitor for external termination via the 'x'
-                WaveformViewerProcessID.EnableRaisingEvents = true;
+                WaveformViewerProcess.EnableRaisingEvents = true;
 
                 // register a callback function to call when app exits
-                WaveformViewerProcessID.Exited += new EventHandler(WaveformViewerProcessID_Exited);
+                WaveformViewerProcess.Exited += new EventHandler(WaveformViewerProcess_Exited);
 
                 // sub-folder for the executable
                 string executable_path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
@@ -294,7 +294,7 @@ namespace UVIRSLIDER_Demo
                 executable_path = System.IO.Path.Combine(executable_path, UDP_WAVEFORM_VIEWER_EXE);
         
                 // start the app process
-                WaveformViewerProcessID.StartInfo.FileName = executable_path;
+                WaveformViewerProcess.StartInfo.FileName = executable_path;
 
                 //----------------------------------------------
                 // Launch, but catch any execetions thrown
@@ -302,7 +302,7 @@ namespace UVIRSLIDER_Demo
                 //----------------------------------------------
                 try
                 {
-                    WaveformViewerProcessID.Start();
+                    WaveformViewerProcess.Start();
                 }
 
                 catch (System.ComponentModel.Win32Exception win32Expt)
@@ -331,13 +331,13 @@ namespace UVIRSLIDER_Demo
 
         }
         //======================================================================
-        //    WaveformViewerProcessID_Exited - The user (or the app) shut down the viewer
+        //    WaveformViewerProcess_Exited - The user (or the app) shut down the viewer
         //======================================================================
-        void WaveformViewerProcessID_Exited(object sender, EventArgs e)
+        void WaveformViewerProcess_Exited(object sender, EventArgs e)
         {
             // Undoes the += made at launch. Exited is raised on a thread-pool thread, so any UI
             // work added here would need the Dispatcher.
-            WaveformViewerProcessID.Exited -= new EventHandler(WaveformViewerProcessID_Exited);
+            WaveformViewerProcess.Exited -= new EventHandler(WaveformViewerProcess_Exited);
         }
 
         //===================================================================
