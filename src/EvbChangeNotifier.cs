@@ -116,13 +116,11 @@ public class EvbChangeNotifier
       dbi.dbcc_classguid = new Guid(USBClassID).ToByteArray();
       IntPtr buffer = Marshal.AllocHGlobal(size);
       Marshal.StructureToPtr(dbi, buffer, true);
-      IntPtr myHWnd = hwnd;
       // Flag 0 means hwnd is a window handle, so notices arrive as WM_DEVICECHANGE on that window.
       // Without DEVICE_NOTIFY_ALL_INTERFACE_CLASSES, only the USBClassID class is reported.
-      RegisterDeviceNotification(myHWnd, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
+      RegisterDeviceNotification(hwnd, buffer, DEVICE_NOTIFY_WINDOW_HANDLE);
       // The filter is only read during the call.
       Marshal.FreeHGlobal(buffer);
-      return;
     }
 
     /// <summary>

@@ -228,7 +228,7 @@ namespace UVIRSLIDER_Demo
             else
             {
                 // If the current thread is NOT the same as the thread that was created, invoke the EvbConnected property via a threadsafe handle.
-                object result = txt_Instructions.Dispatcher.Invoke(new ConfigureGui_Delegate(ConfigureGui_ThreadSafe), DispatcherPriority.Send, new object[] { evb_connected });
+                txt_Instructions.Dispatcher.Invoke(new ConfigureGui_Delegate(ConfigureGui_ThreadSafe), DispatcherPriority.Send, new object[] { evb_connected });
             }
         }
 
@@ -432,8 +432,6 @@ namespace UVIRSLIDER_Demo
                     IrSliderDemoProcess.Dispose(); 
                 }
 
-                // instantiate process object 
-                IrSliderDemoProcess = new Process();
                 // reassign to found exe
                 IrSliderDemoProcess = result;
                 // name it for the exit prompt, as a launched helper is named

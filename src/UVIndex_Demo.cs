@@ -366,7 +366,6 @@ namespace UVIRSLIDER_Demo
         // Dispose of the UV_Demo Process in case it was launched and exited
         if (UvDemoProcess != null)
           UvDemoProcess.Dispose();
-        UvDemoProcess = new Process();
 
         // Hook up the UV_Demo Process
         UvDemoProcess = process;
